@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using WelbeTor.Launcher.Core.Abstractions;
+using WelbeTor.Launcher.Core.Models;
 
 namespace WelbeTor.Launcher.Infrastructure.Shell;
 
