@@ -6,7 +6,6 @@ using WelbeTor.Launcher.App.Accessibility;
 using WelbeTor.Launcher.App.ViewModels;
 using WelbeTor.Launcher.Core.Abstractions;
 using WelbeTor.Launcher.Core.Models;
-using WelbeTor.Launcher.Core.StartupArguments;
 using WelbeTor.Launcher.Core.Versioning;
 using WelbeTor.Launcher.Infrastructure.Configuration;
 using WelbeTor.Launcher.Infrastructure.Diagnostics;
