@@ -123,14 +123,14 @@ public sealed class HttpPatchManifestClient(
         }
     }
 
-    private static bool IsTransient(HttpStatusCode statusCode) => statusCode is
+    internal static bool IsTransient(HttpStatusCode statusCode) => statusCode is
         HttpStatusCode.RequestTimeout or
         HttpStatusCode.TooManyRequests or
         >= HttpStatusCode.InternalServerError;
 
-    private static bool IsTransient(Exception exception) => exception is
+    internal static bool IsTransient(Exception exception) => exception is
         HttpRequestException or IOException or TimeoutException;
 
-    private static Task DelayAsync(int attempt, CancellationToken cancellationToken) =>
+    internal static Task DelayAsync(int attempt, CancellationToken cancellationToken) =>
         Task.Delay(TimeSpan.FromSeconds(Math.Pow(2, attempt - 1)), cancellationToken);
 }

@@ -1,0 +1,3 @@
+namespace WelbeTor.Launcher.Patching.Models;
+
+public sealed record LzmaExtractionResult(long BytesWritten, long? DeclaredOutputBytes);
