@@ -190,7 +190,7 @@ public sealed partial class DirectExecutableSelfUpdateService : ISelfUpdateServi
         var actualHash = await _sha256.ComputeAsync(downloadedFile, cancellationToken).ConfigureAwait(false);
 
         progress?.Report(new SelfUpdateProgress(
-            SelfUpdateStage.ReadingMetadata,
+            SelfUpdateStage.ReadingVersion,
             "Reading launcher version...",
             0,
             null,
@@ -203,7 +203,7 @@ public sealed partial class DirectExecutableSelfUpdateService : ISelfUpdateServi
             SafeDelete(downloadedFile);
 
             progress?.Report(new SelfUpdateProgress(
-                SelfUpdateStage.Completed,
+                SelfUpdateStage.Current,
                 "This launcher build is temporarily quarantined after a failed startup.",
                 0,
                 null,
@@ -268,7 +268,7 @@ public sealed partial class DirectExecutableSelfUpdateService : ISelfUpdateServi
         var available = remoteVersion > options.CurrentVersion;
 
         progress?.Report(new SelfUpdateProgress(
-            available ? SelfUpdateStage.Ready : SelfUpdateStage.Completed,
+            available ? SelfUpdateStage.Ready : SelfUpdateStage.Current,
             available ? $"Launcher {remoteVersion} is ready to install." : "The launcher is already up to date.",
             0,
             null,
