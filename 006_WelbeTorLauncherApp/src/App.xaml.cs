@@ -46,10 +46,10 @@ public sealed partial class App : Application
             return;
         }
 
+        _viewModel = (MainWindowViewModel)window.DataContext;
         MainWindow = window;
         window.Show();
         await WriteHealthSignalsAsync(_paths.SelfUpdateDirectory, _logger).ConfigureAwait(true);
-        _viewModel = (MainWindowViewModel)window.DataContext;
         await _viewModel.StartAsync().ConfigureAwait(true);
     }
 
