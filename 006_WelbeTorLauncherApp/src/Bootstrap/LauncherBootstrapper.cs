@@ -156,9 +156,9 @@ public sealed class LauncherBootstrapper
         var authenticodeVerifier = new WindowsAuthenticodeVerifier();
         var selfUpdateService = new DirectExecutableSelfUpdateService(httpClient, _logger, authenticodeVerifier);
         var selfUpdaterLauncher = new SelfUpdaterLauncher(_logger, authenticodeVerifier);
-        // Falls back to ZenlaTix.exe in the installation directory when the process path is
+        // Falls back to WELBETORLauncher.exe in the installation directory when the process path is
         // unknown.
-        var launcherExecutablePath = Environment.ProcessPath ?? Path.Combine(_paths.InstallationDirectory, "ZenlaTix.exe");
+        var launcherExecutablePath = Environment.ProcessPath ?? Path.Combine(_paths.InstallationDirectory, "WELBETORLauncher.exe");
         // The configured relative path may use forward slashes; they become the platform separator
         // before resolving.
         var selfUpdaterExecutablePath = Path.GetFullPath(Path.Combine(
