@@ -1,7 +1,7 @@
-using System.Diagnostics;
 using System.IO.Compression;
 using WelbeTor.Launcher.Core.Abstractions;
 using WelbeTor.Launcher.Core.Models;
+using WelbeTor.Launcher.Infrastructure.Shell;
 
 namespace WelbeTor.Launcher.Infrastructure.Diagnostics;
 
@@ -72,23 +72,8 @@ public sealed class LauncherDiagnosticsService : ILauncherDiagnosticsService
         return result;
     }
 
-    public async Task OpenDiagnosticsDirectoryAsync(CancellationToken cancellationToken = default)
-    {
-        cancellationToken.ThrowIfCancellationRequested();
-
-        // With shell execute a folder path opens in the system's file manager.
-        Process.Start(new ProcessStartInfo
-        {
-            FileName = _diagnosticsDirectory,
-            UseShellExecute = true
-        });
-
-        await _logger.WriteAsync(
-            LogLevel.Information,
-            $"Opened folder '{_diagnosticsDirectory}'.",
-            exception: null,
-            cancellationToken).ConfigureAwait(false);
-    }
+    public Task OpenDiagnosticsDirectoryAsync(CancellationToken cancellationToken = default)
+        => ShellFolder.OpenAsync(_diagnosticsDirectory, _logger, cancellationToken);
 
     private static void WriteArchive(string archiveFile, IEnumerable<(string File, string EntryName)> sources, CancellationToken cancellationToken)
     {

@@ -1,6 +1,6 @@
-using System.Diagnostics;
 using WelbeTor.Launcher.Core.Abstractions;
 using WelbeTor.Launcher.Core.Models;
+using WelbeTor.Launcher.Infrastructure.Shell;
 
 namespace WelbeTor.Launcher.Infrastructure.Maintenance;
 
@@ -61,28 +61,10 @@ public sealed class LauncherMaintenanceService : ILauncherMaintenanceService
     }
 
     public Task OpenInstallationDirectoryAsync(CancellationToken cancellationToken = default)
-        => OpenDirectoryAsync(_installationDirectory, cancellationToken);
+        => ShellFolder.OpenAsync(_installationDirectory, _logger, cancellationToken);
 
     public Task OpenLogDirectoryAsync(CancellationToken cancellationToken = default)
-        => OpenDirectoryAsync(_logDirectory, cancellationToken);
-
-    private async Task OpenDirectoryAsync(string directory, CancellationToken cancellationToken)
-    {
-        cancellationToken.ThrowIfCancellationRequested();
-
-        // With shell execute a folder path opens in the system's file manager.
-        Process.Start(new ProcessStartInfo
-        {
-            FileName = directory,
-            UseShellExecute = true
-        });
-
-        await _logger.WriteAsync(
-            LogLevel.Information,
-            $"Opened folder '{directory}'.",
-            exception: null,
-            cancellationToken).ConfigureAwait(false);
-    }
+        => ShellFolder.OpenAsync(_logDirectory, _logger, cancellationToken);
 
     private static void SafeDelete(FileSystemInfo entry)
     {
