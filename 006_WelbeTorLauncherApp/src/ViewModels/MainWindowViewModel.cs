@@ -261,6 +261,8 @@ public sealed class MainWindowViewModel : ObservableObject
     /// </summary>
     public async Task StartAsync()
     {
+        _canPlay = _gameProcessLauncher.Exists(_configuration.Game);
+        PlayCommand.NotifyCanExecuteChanged();
         if (_sessionStart.PreviousSessionWasUnclean)
         {
             Notice = _localizationService.Get("Status.UncleanSession");
@@ -348,8 +350,6 @@ public sealed class MainWindowViewModel : ObservableObject
 
             StatusText = launch.Message;
             if (!launch.Started) return;
-            _state.LastSuccessfulSelfUpdateUtc = DateTimeOffset.UtcNow;
-            await SaveStateAsync().ConfigureAwait(true);
             // The SelfUpdater waits for this process to exit before it swaps the executable.
             _closing = true;
             _closeWindow();
