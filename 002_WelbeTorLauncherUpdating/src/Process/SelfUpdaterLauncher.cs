@@ -116,10 +116,20 @@ public sealed class SelfUpdaterLauncher : ISelfUpdaterLauncher
                 return new SelfUpdaterLaunchResult(false, elevationRequired, "Windows did not start the self-updater process.");
             }
 
-            await _logger.WriteAsync(LogLevel.Information,
-                $"Self-update transaction '{transactionId}' started for version {transaction.NewVersion}. " +
-                $"Elevation requested: {elevationRequired}.",
-                cancellationToken: cancellationToken).ConfigureAwait(false);
+            // The helper is running and needs its transaction file, so neither the caller's token
+            // nor a failed log entry may turn this start into a failure.
+            try
+            {
+                await _logger.WriteAsync(LogLevel.Information,
+                    $"Self-update transaction '{transactionId}' started for version {transaction.NewVersion}. " +
+                    $"Elevation requested: {elevationRequired}.",
+                    cancellationToken: CancellationToken.None).ConfigureAwait(false);
+            }
+            catch
+            {
+                // The start itself succeeded.
+            }
+
             return new SelfUpdaterLaunchResult(true, elevationRequired, elevationRequired
                 ? "The updater started with administrator approval."
                 : "The updater started successfully.");

@@ -20,9 +20,9 @@ public sealed class WindowsAuthenticodeVerifier : IAuthenticodeVerifier
     private static readonly Guid GenericVerifyV2 = new("00AAC56B-CD44-11D0-8CC2-00C04FC295EE");
     private const uint WtdUiNone = 2;
     /// <summary>
-    /// Revocation is not checked, so a revoked certificate still passes this step.
+    /// Revocation is checked for the whole chain, so a revoked certificate fails this step.
     /// </summary>
-    private const uint WtdRevokeNone = 0;
+    private const uint WtdRevokeWholeChain = 1;
     private const uint WtdChoiceFile = 1;
     private const uint WtdStateActionIgnore = 0;
     private const uint WtdProvFlagsSafer = 0x00000100;
@@ -123,7 +123,7 @@ public sealed class WindowsAuthenticodeVerifier : IAuthenticodeVerifier
                 PolicyCallbackData = nint.Zero,
                 SipClientData = nint.Zero,
                 UserInterfaceChoice = WtdUiNone,
-                RevocationChecks = WtdRevokeNone,
+                RevocationChecks = WtdRevokeWholeChain,
                 UnionChoice = WtdChoiceFile,
                 FileInfo = fileInfoPointer,
                 StateAction = WtdStateActionIgnore,
