@@ -42,7 +42,7 @@ public sealed class LauncherSessionTracker : ILauncherSessionTracker
         {
             var previous = await TryReadMarkerAsync(cancellationToken).ConfigureAwait(false);
             // Any marker left behind counts as unclean, even one that could not be read.
-            var previousWasUnclean = previous is not null;
+            var previousWasUnclean = previous is not null || File.Exists(_markerFile);
 
             var current = new SessionMarker
             {
@@ -59,7 +59,7 @@ public sealed class LauncherSessionTracker : ILauncherSessionTracker
             await _logger.WriteAsync(
                 previousWasUnclean ? LogLevel.Warning : LogLevel.Information,
                 previousWasUnclean
-                    ? $"Detected an unclean previous launcher session (PID {previous!.ProcessId})."
+                    ? $"Detected an unclean previous launcher session (PID {previous?.ProcessId.ToString() ?? "unknown"})."
                     : "Launcher session marker initialized.",
                 cancellationToken: cancellationToken).ConfigureAwait(false);
 

@@ -36,7 +36,7 @@ public sealed class ExternalLinkService : IExternalLinkService
             UseShellExecute = true
         };
 
-        Process.Start(startInfo);
+        Process.Start(startInfo)?.Dispose();
 
         await _logger.WriteAsync(
             LogLevel.Information,
