@@ -44,7 +44,7 @@ internal static class Program
         }
 
         // Log to the default location until validation proves the transaction's log path. Then
-        // switch over at line 55.
+        // switch to the transaction's own log file.
         var log = new UpdaterLog(GetDefaultLogFile());
 
         try
@@ -70,10 +70,10 @@ internal static class Program
     private static async Task<int> ApplyAsync(ValidatedTransaction validated, UpdaterLog log)
     {
         SelfUpdateTransaction transaction = validated.Transaction;
-        string processSuffix = "." + transaction.TransactionId;
-        string sameDirectoryCandidate = validated.TargetExecutable + ".welbetor.new" + processSuffix;
-        string backupExecutable = validated.TargetExecutable + ".welbetor.rollback" + processSuffix;
-        string failedExecutable = validated.TargetExecutable + ".welbetor.failed" + processSuffix;
+        string transactionSuffix = "." + transaction.TransactionId;
+        string sameDirectoryCandidate = validated.TargetExecutable + ".welbetor.new" + transactionSuffix;
+        string backupExecutable = validated.TargetExecutable + ".welbetor.rollback" + transactionSuffix;
+        string failedExecutable = validated.TargetExecutable + ".welbetor.failed" + transactionSuffix;
         string healthSignalFile = Path.Combine(
             Path.GetDirectoryName(validated.TransactionFile) ?? transaction.WorkingDirectory,
             transaction.TransactionId + ".healthy");
@@ -830,8 +830,8 @@ internal static class Program
             if (parentProcessId > 0)
                 await WaitForProcessExitAsync(parentProcessId, TimeSpan.FromSeconds(15)).ConfigureAwait(false);
 
-            string fixedInstallDirectory = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
-            string? installationRoot = Directory.GetParent(fixedInstallDirectory)?.FullName;
+            string updaterDirectory = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
+            string? installationRoot = Directory.GetParent(updaterDirectory)?.FullName;
             if (installationRoot is null) return;
             string fixedLauncher = Path.Combine(installationRoot, LauncherExecutableName);
             if (File.Exists(fixedLauncher))
@@ -922,21 +922,21 @@ internal static class Program
 
         public UpdaterLog(string filePath)
         {
-            string appData = Path.Combine(
+            string defaultLogDirectory = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "WELBETOR",
                 "Launcher",
                 "Logs");
             // A blank path falls back to the default log location.
             _filePath = string.IsNullOrWhiteSpace(filePath)
-                ? Path.Combine(appData, "self-updater.log")
+                ? Path.Combine(defaultLogDirectory, "self-updater.log")
                 : Path.GetFullPath(filePath);
-            Directory.CreateDirectory(Path.GetDirectoryName(_filePath) ?? appData);
+            Directory.CreateDirectory(Path.GetDirectoryName(_filePath) ?? defaultLogDirectory);
         }
 
         public async Task WriteAsync(string message, Exception? exception = null)
         {
-            var content = new System.Text.StringBuilder();
+            var content = new StringBuilder();
             content.Append(DateTimeOffset.UtcNow.ToString("O"))
                 .Append(' ')
                 .Append(message.ReplaceLineEndings(" "));
