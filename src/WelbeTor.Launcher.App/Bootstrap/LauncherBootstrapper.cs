@@ -197,7 +197,7 @@ public sealed class LauncherBootstrapper
             closeWindow: () => Application.Current.Shutdown());
 
         window.DataContext = viewModel;
-        await _logger.WriteAsync(LogLevel.Information, "Launcher bootstrap completed with Step 06 reliability, accessibility, diagnostics and production polish.", null, cancellationToken).ConfigureAwait(true);
+        await _logger.WriteAsync(LogLevel.Information, "Launcher bootstrap completed.", null, cancellationToken).ConfigureAwait(true);
         return window;
     }
 }
