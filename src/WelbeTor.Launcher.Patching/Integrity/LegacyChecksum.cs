@@ -15,12 +15,12 @@ public static class LegacyChecksum
 
         if (value.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
         {
-            return TryHex(value[2..], actualCrc32);
+            return MatchesHex(value[2..], actualCrc32);
         }
 
         if (value.Any(character => character is >= 'a' and <= 'f' or >= 'A' and <= 'F'))
         {
-            return TryHex(value, actualCrc32);
+            return MatchesHex(value, actualCrc32);
         }
 
         if (uint.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var unsigned)
@@ -35,12 +35,12 @@ public static class LegacyChecksum
             return true;
         }
 
-        return value.Length <= 8 && TryHex(value, actualCrc32);
+        return value.Length <= 8 && MatchesHex(value, actualCrc32);
     }
 
     public static string Format(uint crc32) => crc32.ToString("X8", CultureInfo.InvariantCulture);
 
-    private static bool TryHex(string value, uint expected) =>
+    private static bool MatchesHex(string value, uint actualCrc32) =>
         uint.TryParse(value, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out var parsed)
-        && parsed == expected;
+        && parsed == actualCrc32;
 }
