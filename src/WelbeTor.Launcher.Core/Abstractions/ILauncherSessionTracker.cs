@@ -12,7 +12,7 @@ public interface ILauncherSessionTracker
     /// <summary>
     /// Takes the running launcher version as a System.Version.
     /// </summary>
-    Task<LauncherSessionStartResult> BeginSessionAsync(System.Version launcherVersion, CancellationToken cancellationToken = default);
+    Task<LauncherSessionStartResult> BeginSessionAsync(Version launcherVersion, CancellationToken cancellationToken = default);
 
     Task CompleteSessionAsync(CancellationToken cancellationToken = default);
 }
